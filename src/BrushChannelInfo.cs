@@ -6,6 +6,12 @@ using DRAVEVIO.Robotics.Paint.IPS.Util;
 
 namespace DRAVEVIO.Robotics.Paint.PIB
 {
+    /// <summary>
+    /// The delegate which can be used for the <see cref="BrushDevice.OnBrushFactorChanged"/> event.
+    /// </summary>
+    /// <param name="brushChannel">
+    /// The <see cref="BrushChannelInfo"/> of changed brush channel.
+    /// </param>
     public delegate void OnBrushFactorChangedDelegate(BrushChannelInfo brushChannel);
 
     public class BrushChannelInfo
@@ -22,7 +28,7 @@ namespace DRAVEVIO.Robotics.Paint.PIB
             remove { m_onBrushFactorChangedDelegate -= value; }
         }
 
-        public BrushChannelInfo(BrushDevice brushdevice,Device ipsDevice, string name, string channelName)
+        public BrushChannelInfo(BrushDevice brushdevice,ici.ips.Device ipsDevice, string name, string channelName)
         {
             ChannelName = channelName;
 
@@ -176,8 +182,8 @@ namespace DRAVEVIO.Robotics.Paint.PIB
             private set { m_ChannelName = value; }
         }
         
-        private Device m_IPSDevice;
-        public Device IPSDevice
+        private ici.ips.Device m_IPSDevice;
+        public ici.ips.Device IPSDevice
         {
             get { return m_IPSDevice; }
             private set { m_IPSDevice = value; }

@@ -18,7 +18,7 @@ namespace DRAVEVIO.Robotics.Paint.PIB
 
     public class BrushDevice : IComparable 
     {
-        private readonly Device     _ipsDevice;        
+        private readonly ici.ips.Device _ipsDevice;        
         
         private   Signal m_SignalTable = null;
         private   Signal m_SignalNumber = null;
@@ -32,7 +32,7 @@ namespace DRAVEVIO.Robotics.Paint.PIB
             get { return _ipsDevice; }
         }
         
-        internal BrushDevice(PIB pib,Device ipsDevice)
+        internal BrushDevice(PIB pib,ici.ips.Device ipsDevice)
         {
             try
             {

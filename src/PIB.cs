@@ -1,7 +1,6 @@
 namespace DRAVEVIO.Robotics.Paint.PIB
 {
     using DRAVEVIO.Robotics.Paint;
-    using DRAVEVIO.Robotics.Paint.Applications;
     using DRAVEVIO.Robotics.Paint.IO.FileServices;
     using DRAVEVIO.Robotics.Paint.IPS.Util;
     using DRAVEVIO.Robotics.Paint.Logging;
@@ -174,7 +173,7 @@ namespace DRAVEVIO.Robotics.Paint.PIB
                     Log.Msg(Log.Severity.Warning, "Discovered more than one ICI server!.");
                 foreach (IciNode node in nodes)
                 {
-                    if(CheckWhetherInSameNetwork("192.168.0.1", "255.255.0.0", node.Address))
+                    if(CheckWhetherInSameNetwork(Environment.GetEnvironmentVariable("ICI_NETWORK") ?? "192.168.0.1", "255.255.0.0", node.Address))
                         _serverAddress = node.Address;
                           
                         // Every node is recorded in the returned list, whether or not it lies in
