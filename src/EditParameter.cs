@@ -186,12 +186,10 @@ namespace DRAVEVIO.Robotics.Paint.PIB
           if (Signal.Value is bool)
             return true;
           if (Signal.Value is int) {
-            if (((int)Value >= (int)Parameter.Info.MinValue) || ((int)Value <= (int)Parameter.Info.MaxValue))
-              return true;
+            return ((int)Value >= (int)Parameter.Info.MinValue) && ((int)Value <= (int)Parameter.Info.MaxValue);
           }
           if (Signal.Value is double) {
-            if (((double)Value >= (double)Parameter.Info.MinValue) || ((double)Value <= (double)Parameter.Info.MaxValue))
-              return true;
+            return ((double)Value >= (double)Parameter.Info.MinValue) && ((double)Value <= (double)Parameter.Info.MaxValue);
           }
         }
         return true;
