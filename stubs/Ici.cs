@@ -47,6 +47,7 @@ namespace ici
         internal readonly List<ips.Device> Devices = new List<ips.Device>();
         internal readonly List<ips.LinearCurve> Curves = new List<ips.LinearCurve>();
         private readonly List<string> m_Adapters = new List<string>();
+        private static readonly char[] Blanks = { ' ', '\t', '\r' };
 
         /// <summary>
         /// Raised with the command and the reason for each command the node refuses.
@@ -58,7 +59,7 @@ namespace ici
             m_Address = address;
             m_Root = root;
             foreach (string line in File.ReadAllLines(Path.Combine(root, "devices.txt")))
-                Load(line.Split(new char[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries));
+                Load(line.Split(Blanks, StringSplitOptions.RemoveEmptyEntries));
         }
 
         public string Address
@@ -137,7 +138,7 @@ namespace ici
             usercmd.response response;
             try
             {
-                response = Run(command.Split(new char[] { ' ', '\t', '\r' }, StringSplitOptions.RemoveEmptyEntries));
+                response = Run(command.Split(Blanks, StringSplitOptions.RemoveEmptyEntries));
             }
             catch (Exception ex)
             {
@@ -204,7 +205,7 @@ namespace ici
         {
             foreach (string line in File.ReadAllLines(Path.Combine(m_Root, path)))
             {
-                string[] t = line.Split(new char[] { ' ', '\t', '\r' }, StringSplitOptions.RemoveEmptyEntries);
+                string[] t = line.Split(Blanks, StringSplitOptions.RemoveEmptyEntries);
                 if (t.Length == 0 || t[0].StartsWith("#")) continue;
                 if (t[0] == "node") t = t.Skip(2).ToArray();
 
