@@ -82,6 +82,7 @@ namespace ici
         private void Load(string[] t)
         {
             if (t.Length == 0 || t[0].StartsWith("#")) return;
+            ips.Device device;
             switch (t[0])
             {
                 case "adapter":
@@ -91,10 +92,11 @@ namespace ici
                     Devices.Add(new ips.Device(t[1], t[2]));
                     break;
                 case "signal":
-                    FindDevice(t[1]).SignalList.Add(new ips.Signal(FindDevice(t[1]), t[2], ParseValue(t[3])));
+                    device = FindDevice(t[1]);
+                    device.SignalList.Add(new ips.Signal(device, t[2], ParseValue(t[3])));
                     break;
                 case "parameter":
-                    ips.Device device = FindDevice(t[1]);
+                    device = FindDevice(t[1]);
                     if (t.Length > 6)
                         device.ParameterList.Add(new ips.Parameter(device, t[2], ParseValue(t[3]), t[4], ParseValue(t[5]), ParseValue(t[6])));
                     else

@@ -43,13 +43,11 @@ namespace DRAVEVIO.Robotics.Paint.PIB.Tests
         }
 
         /// <summary>
-        /// Writes a file of the controller and returns its full path.
+        /// Writes a file of the controller.
         /// </summary>
-        internal static string Write(string path, string text)
+        internal static void Write(string path, string text)
         {
-            string fullPath = Path.Combine(Root, path);
-            File.WriteAllText(fullPath, text);
-            return fullPath;
+            File.WriteAllText(Path.Combine(Root, path), text);
         }
     }
 }
