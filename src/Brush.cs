@@ -64,9 +64,9 @@ namespace DRAVEVIO.Robotics.Paint.PIB
             }
             catch (Exception ex)
             {
-                // Any parse failure is only logged, so the brush is still created, but Data may be
-                // null or only partly filled.
+                // A parse failure is logged and thrown on, so no brush is made with missing data.
                 Log.Exception(ex);
+                throw;
             }
         }
         

@@ -89,8 +89,8 @@ namespace DRAVEVIO.Robotics.Paint.PIB
             if (BrushDevice != null)
             {
                 // The first five characters of the channel name are dropped to form the offset
-                // parameter name, so names shorter than five characters throw here.
-                if (BrushDevice.Device != null && ChannelName.Length > 0)
+                // parameter name; a shorter name has no offset parameter.
+                if (BrushDevice.Device != null && ChannelName.Length >= 5)
                 {
                     m_parameterOffset = Util.FindParameter(BrushDevice.Device.Parameters, "Offset" + ChannelName.Substring(5, ChannelName.Length - 5));
                     if (m_parameterOffset == null)
@@ -99,10 +99,13 @@ namespace DRAVEVIO.Robotics.Paint.PIB
 
             }
 
-            // This runs on every lazy retry below, so a retry after the offset was already found
-            // adds a second ValueChanged handler.
+            // This runs on every lazy retry below, so the handler is removed before it is added,
+            // leaving one ValueChanged handler.
             if (m_parameterOffset != null)
+            {
+                m_parameterOffset.ValueChanged -= new ChangedEventHandler<SignalBase>(OffsetValueChanged);
                 m_parameterOffset.ValueChanged += new ChangedEventHandler<SignalBase>(OffsetValueChanged);
+            }
         }
 
 

@@ -97,7 +97,9 @@ namespace DRAVEVIO.Robotics.Paint.PIB
                 if (m_BrushTableChanged == null || m_BrushTableChanged.GetInvocationList().Length < 1)
                 {
                     m_BrushTableChanged += value;
-                    m_SignalTable.ValueChanged += new ChangedEventHandler<SignalBase>(m_SignalTable_ValueChanged);
+
+                    if (m_SignalTable != null)
+                        m_SignalTable.ValueChanged += new ChangedEventHandler<SignalBase>(m_SignalTable_ValueChanged);
                 }
                 else
                     m_BrushTableChanged += value;
@@ -113,7 +115,8 @@ namespace DRAVEVIO.Robotics.Paint.PIB
                 {
                     // Removal works with a new delegate instance because delegates to the same
                     // method and target are equal.
-                    m_SignalTable.ValueChanged -= new ChangedEventHandler<SignalBase>(m_SignalTable_ValueChanged);
+                    if (m_SignalTable != null)
+                        m_SignalTable.ValueChanged -= new ChangedEventHandler<SignalBase>(m_SignalTable_ValueChanged);
                 }
             }
         }
@@ -229,8 +232,9 @@ namespace DRAVEVIO.Robotics.Paint.PIB
                 {
 
                     // Unlike BrushTable, setting the same number again neither writes the signal
-                    // nor raises the event.
-                    if (m_BrushNumber == value) return;
+                    // nor raises the event. The number is read through the getter, so with no
+                    // subscribers it is compared with the signal and not with a stale cache.
+                    if (BrushNumber == value) return;
 
                     m_BrushNumber = value;
                     // Throws if the Number signal was not found; the exception is logged and the
@@ -333,7 +337,7 @@ namespace DRAVEVIO.Robotics.Paint.PIB
                         {
                             // Only files named like "TableN.bt", in any letter case, count.
                             // "table12.BT" is listed; "table.bt" is not.
-                            Match m = Regex.Match(file.Name, @"(?i)table(?<Index>\d+)\.bt");
+                            Match m = Regex.Match(file.Name, @"(?i)^table(?<Index>\d+)\.bt$");
 
                             if (m.Success)
                             {

@@ -86,8 +86,8 @@ namespace DRAVEVIO.Robotics.Paint.PIB
         {
             get
             {
-                // The file is loaded lazily on first access; Revert sets the loaded flag even if
-                // reading fails.
+                // The file is loaded lazily on first access; a read that fails is tried again on
+                // the next access.
                 if (!_loaded) Revert();
                 return _brushes.Count;
             }
@@ -125,9 +125,9 @@ namespace DRAVEVIO.Robotics.Paint.PIB
         {
             try
             {
-                // The table is marked loaded before reading, so a failed read is not retried by
-                // Count.
-                _loaded = true;
+                // The table is marked loaded only once its file is read and every line parsed, so
+                // Save can't write over a file that failed to read.
+                _loaded = false;
 
                 if (fileInfo == null) return;
 
@@ -142,10 +142,16 @@ namespace DRAVEVIO.Robotics.Paint.PIB
                         if(lineContent.Length > 0)
                         {
                              // CreateBrush adds the brush to the list itself and gives it the next
-                             // one-based index.
+                             // one-based index; a line it can't parse leaves the table empty.
                              Brush brush = CreateBrush(lineContent);
+                             if (brush == null)
+                             {
+                                 _brushes.Clear();
+                                 return;
+                             }
                         }
                 }
+                _loaded = true;
             }
             catch (Exception ex)
             {
@@ -188,12 +194,10 @@ namespace DRAVEVIO.Robotics.Paint.PIB
                         // No newline follows the last line; brushes with no data still produce an
                         // empty line.
                         if (i < (_brushes.Count - 1)) strBld.Append('\n');
-
-                        // The modified flags are cleared before the write result is known, so a
-                        // failed write still clears them.
-                        _brushes[i].ResetModified();
                     }
                     bool retVal = File.WriteAllText(_brushDevice.PIB.FileServices.GetFile(FileInfo.FullPath), strBld.ToString());
+                    // The modified flags are cleared only when the file was written.
+                    if (retVal) ResetModified();
                     //Wait for ctrl to reload brushdata before making any other work to avoid conflict. 
                     //A MessageBox may suffice as well but will demand user interaction.
 
@@ -219,6 +223,9 @@ namespace DRAVEVIO.Robotics.Paint.PIB
             // A source brush must have one value per device channel, or an exception is thrown.
             if(brush.Data.Length != _brushDevice.BrushChannels )
                 throw new Exception("Brush channel mismatch.");
+
+            // The file is read first, so the new brush follows its brushes and Save keeps them.
+            if (!_loaded) Revert();
 
             StringBuilder strBld = new StringBuilder();
             bool first = true;
@@ -253,6 +260,7 @@ namespace DRAVEVIO.Robotics.Paint.PIB
                 strBld.Append("0");
             }
 
+            if (!_loaded) Revert();
 
 
             lock (_brushes)

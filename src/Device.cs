@@ -104,7 +104,8 @@ namespace DRAVEVIO.Robotics.Paint.PIB
     }
 
     public override int GetHashCode() {
-      return Name.GetHashCode();
+      // Case-insensitive, like Equals.
+      return StringComparer.OrdinalIgnoreCase.GetHashCode(Name);
     }
 
     #endregion

@@ -140,7 +140,7 @@ namespace DRAVEVIO.Robotics.Paint.PIB
       }
       catch (Exception exception) {
         // Parse failures are logged, not thrown, and leave _value null while the other fields stay
-        // set.
+        // set; IsLegalValue then answers false.
         Log.Exception(exception);
       }
     }
@@ -182,6 +182,9 @@ namespace DRAVEVIO.Robotics.Paint.PIB
 
     public bool IsLegalValue {
       get {
+        // A value that could not be read from the file is not legal.
+        if (_value == null)
+          return false;
         if (Parameter != null) {
           if (Signal.Value is bool)
             return true;

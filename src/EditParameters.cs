@@ -42,9 +42,8 @@ namespace DRAVEVIO.Robotics.Paint.PIB
       foundAtIndex = -1;
       for (int i = 0; i < tokens.Length; i++) {
         if (tokens[i].ToLower() == searchFor.ToLower()) {
-          if (i < tokens.Length) {
-            // A match on the last token makes foundAtIndex equal to tokens.Length and the read
-            // below throws.
+          // A match on the last token has no token after it and is passed over.
+          if (i + 1 < tokens.Length) {
             foundAtIndex = i + 1;
             return tokens[foundAtIndex];
           }
@@ -106,7 +105,7 @@ namespace DRAVEVIO.Robotics.Paint.PIB
               // Discard lines starting with '#'
               if (tokens[0].StartsWith("#") || tokens.Length == 1) {
                 // do nothing
-              } else if (tokens.Length >= 5) {
+              } else if (tokens.Length >= 5 && FindNextToken("wp", tokens, out int wpIndex) != null && wpIndex + 1 < tokens.Length) {
                 int indexOf = -1;
                 int node = -1;
                 string str = FindNextToken("node", tokens, out indexOf);
@@ -119,8 +118,8 @@ namespace DRAVEVIO.Robotics.Paint.PIB
 
                 string deviceName = FindNextToken("ips", tokens, out indexOf);
                 string paramName = FindNextToken("wp", tokens, out indexOf);
-                // The value is taken as the token after the parameter name; with no "wp" keyword
-                // indexOf is -1 and the device name token is used instead.
+                // The value is the token after the parameter name; a line with no "wp" keyword or
+                // no value is a syntax error.
                 string value = tokens[indexOf + 1];
 
                 SignalBase sb = null;
@@ -260,12 +259,14 @@ namespace DRAVEVIO.Robotics.Paint.PIB
             if (line.Length > 0)
               sb.Append( line).Append('\n');
 
-          // The modified flags are cleared before the write; if the write fails, the edits stay in
-          // memory but no longer show as modified.
+          // A file that was never parsed is not written, and the modified flags are cleared only
+          // when the write succeeds.
+          if (_list == null || !File.WriteAllText(file, sb.ToString()))
+            return false;
           foreach (EditParameter ep in _list)
             ep.ResetModified();
         }
-        return File.WriteAllText(file, sb.ToString());
+        return true;
       } catch (Exception exception) {
         Log.Exception(exception);
         return false;

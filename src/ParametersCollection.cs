@@ -67,9 +67,9 @@ namespace DRAVEVIO.Robotics.Paint.PIB
                 {
                     if (file != null)
                     {
-                        // The pattern is unanchored, so any lowercased name containing ".par" or
-                        // ".p" followed by two digits matches, for example "robot.p01".
-                        if (Regex.IsMatch(file.Name.ToLower(), @"[\w]*\.(par|p[\d][\d])"))
+                        // The lowercased name must end in ".par" or in ".p" followed by two digits,
+                        // for example "robot.p01".
+                        if (Regex.IsMatch(file.Name.ToLower(), @"[\w]*\.(par|p[\d][\d])$"))
                         {
                             // The base name before the last dot is the device key, so "robot.par"
                             // and "robot.p01" end up in one device.
@@ -94,7 +94,7 @@ namespace DRAVEVIO.Robotics.Paint.PIB
                 {
                     if (file != null)
                     {
-                        if (Regex.IsMatch(file.Name.ToLower(), @"[\w]*\.(par|p[\d][\d])"))
+                        if (Regex.IsMatch(file.Name.ToLower(), @"[\w]*\.(par|p[\d][\d])$"))
                         {
                             string parname = file.Name.Substring(0, file.Name.LastIndexOf('.'));
                             if (indexes.ContainsKey(parname, false))

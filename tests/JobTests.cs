@@ -56,7 +56,7 @@ namespace DRAVEVIO.Robotics.Paint.PIB.Tests
         [Fact]
         public void BrushTableAndNumber_FollowTheControllerSignals()
         {
-            BrushDevice device = Sample.Pib.BrushDevices[1];
+            BrushDevice device = Sample.BrushDev1;
             Signal table = device.Device.Signals.Single(s => s.Name == "Table");
             Signal number = device.Device.Signals.Single(s => s.Name == "Number");
 
@@ -76,6 +76,10 @@ namespace DRAVEVIO.Robotics.Paint.PIB.Tests
 
             device.BrushNumber = 4;
             Assert.Equal(4, number.Value);
+            // The controller changes the number; setting the former number again writes it back.
+            number.Value = 6;
+            device.BrushNumber = 4;
+            Assert.Equal(4, number.Value);
             List<int> numbers = new List<int>();
             Handler<BrushDevice, int> onNumber = (sender, value) => numbers.Add(value);
             device.BrushNumberChanged += onNumber;
@@ -83,6 +87,12 @@ namespace DRAVEVIO.Robotics.Paint.PIB.Tests
             device.BrushNumber = 4;
             Assert.Empty(numbers);
             device.BrushNumberChanged -= onNumber;
+
+            // A brush device with no Table signal takes a subscriber and gives it the unread table.
+            BrushDevice noTable = Sample.Pib.BrushDevices[1];
+            noTable.BrushTableChanged += onTable;
+            Assert.Equal(int.MinValue, tables.Last());
+            noTable.BrushTableChanged -= onTable;
         }
 
         [Fact]
@@ -131,6 +141,22 @@ namespace DRAVEVIO.Robotics.Paint.PIB.Tests
             // A brush of the one-channel device doesn't fit this two-channel table.
             Brush oneChannel = Sample.Pib.BrushDevices[1].GetBrushTable(1)[0];
             Assert.Throws<Exception>(() => table.CreateNewBrush(oneChannel));
+
+            // A table whose file can't be read once is not saved over, and is read on the next access.
+            BrushTable unread = Sample.BrushDev1.GetBrushTable(1);
+            using (new FileStream(unread.FileInfo.FullPath, FileMode.Open, FileAccess.Read, FileShare.None))
+                Assert.Equal(0, unread.Count);
+            Assert.False(unread.Save());
+            Assert.Equal(3, unread.Count);
+
+            // A line that can't be parsed leaves its table unread, so Save can't drop the line.
+            Sample.Write("BrushDev2/Table9.bt", "1\n2;5\n3");
+            BrushTable faulty = Sample.Pib.BrushDevices[1].GetBrushTable(9);
+            Assert.Equal(0, faulty.Count);
+            Assert.False(faulty.Save());
+
+            // A brush added to a table not read yet comes after the brushes of its file.
+            Assert.Equal(3, Sample.Pib.BrushDevices[1].GetBrushTable(1).CreateNewBrush().Index);
         }
 
         [Fact]
@@ -163,6 +189,20 @@ namespace DRAVEVIO.Robotics.Paint.PIB.Tests
                 Assert.True(changed.Wait(TimeSpan.FromSeconds(5)));
                 Assert.Same(channels[1], seen);
                 channels[1].OnBrushFactorChanged -= handler;
+            }
+
+            // A regulator without limits is looked up again on each read, and an offset change is
+            // still reported once.
+            BrushChannelInfo fluid = Sample.Pib.BrushDevices[1].BrushChannelsInfo[0];
+            Assert.Equal((double.NaN, double.NaN, (string)null), (fluid.Min, fluid.Max, fluid.Unit));
+            using (ManualResetEventSlim changed = new ManualResetEventSlim())
+            {
+                int calls = 0;
+                fluid.OnBrushFactorChanged += channel => { Interlocked.Increment(ref calls); changed.Set(); };
+                Assert.Equal(0, ici.usercmd.execute(Sample.Pib.IPS.MainNode, "ips BrushDev2 wp OffsetA 3.0").result);
+                Assert.True(changed.Wait(TimeSpan.FromSeconds(5)));
+                Thread.Sleep(300);
+                Assert.Equal(1, calls);
             }
         }
 
@@ -223,13 +263,17 @@ namespace DRAVEVIO.Robotics.Paint.PIB.Tests
         [Fact]
         public void ParameterFiles_ReportTheFirstLineOfEachFault()
         {
-            Sample.Write("param/checks.par", "# faults\nips NoDevice wp X 1\nips Appl1 wp NoParameter 1\nips Appl1 wp\nips NoDevice2 wp X 1\n");
+            Sample.Write("param/checks.par", "# faults\nips NoDevice wp X 1\nips Appl1 set MaxSpeed 1\nips Appl1 wp NoParameter 1\nips Appl1 wp\n" +
+                "node 2 ips Appl1 wp MaxSpeed\nips NoDevice2 wp X 1\nips Appl1 wp MaxSpeed 5 node\n");
             EditParameters file = Sample.Pib.Parameters.GetDevices().Single(d => d.Name == "checks").GetParameters().Single();
 
-            Assert.Empty(file.List);
+            // Loading goes on past the faults; a keyword that ends a line has no token after it.
+            EditParameter last = Assert.Single(file.List);
+            Assert.Equal((5, -1), ((int)last.Value, last.MacId));
             Assert.Equal((2, "NoDevice"), (file.UnknownDevice, file.UnknownDeviceTxt));
-            Assert.Equal((3, "NoParameter"), (file.UnknownParameter, file.UnknownParameterTxt));
-            Assert.Equal((4, "ips Appl1 wp"), (file.SyntaxError, file.SyntaxErrorTxt));
+            Assert.Equal((4, "NoParameter"), (file.UnknownParameter, file.UnknownParameterTxt));
+            // A line without "wp" is a syntax error.
+            Assert.Equal((3, "ips Appl1 set MaxSpeed 1"), (file.SyntaxError, file.SyntaxErrorTxt));
         }
 
         [Fact]
