@@ -263,7 +263,7 @@ namespace DRAVEVIO.Robotics.Paint.PIB.Tests
         [Fact]
         public void ParameterFiles_ReportTheFirstLineOfEachFault()
         {
-            Sample.Write("param/checks.par", "# faults\nips NoDevice wp X 1\nips Appl1 set MaxSpeed 1\nips Appl1 wp NoParameter 1\nips Appl1 wp\n" +
+            Sample.Write("param/checks.par", "# faults\nips NoDevice wp X 1\nips Appl1 wp\nips Appl1 set MaxSpeed 1\nips Appl1 wp NoParameter 1\n" +
                 "node 2 ips Appl1 wp MaxSpeed\nips NoDevice2 wp X 1\nips Appl1 wp MaxSpeed 5 node\n");
             EditParameters file = Sample.Pib.Parameters.GetDevices().Single(d => d.Name == "checks").GetParameters().Single();
 
@@ -271,9 +271,9 @@ namespace DRAVEVIO.Robotics.Paint.PIB.Tests
             EditParameter last = Assert.Single(file.List);
             Assert.Equal((5, -1), ((int)last.Value, last.MacId));
             Assert.Equal((2, "NoDevice"), (file.UnknownDevice, file.UnknownDeviceTxt));
-            Assert.Equal((4, "NoParameter"), (file.UnknownParameter, file.UnknownParameterTxt));
-            // A line without "wp" is a syntax error.
-            Assert.Equal((3, "ips Appl1 set MaxSpeed 1"), (file.SyntaxError, file.SyntaxErrorTxt));
+            // A line without "wp" (line 4) is a syntax error, not an unknown parameter.
+            Assert.Equal((5, "NoParameter"), (file.UnknownParameter, file.UnknownParameterTxt));
+            Assert.Equal((3, "ips Appl1 wp"), (file.SyntaxError, file.SyntaxErrorTxt));
         }
 
         [Fact]
