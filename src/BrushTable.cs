@@ -167,9 +167,9 @@ namespace DRAVEVIO.Robotics.Paint.PIB
         {
             try
             {
-                // A table that was never loaded and has no brushes is not written, so an empty
-                // file cannot replace unread content.
-                if (_brushes == null || (!_loaded && _brushes.Count == 0))
+                // A table whose file was never read is not written, whatever was added to it, so
+                // nothing can replace unread content.
+                if (_brushes == null || !_loaded)
                     return false;
 
 

@@ -149,11 +149,15 @@ namespace DRAVEVIO.Robotics.Paint.PIB.Tests
             Assert.False(unread.Save());
             Assert.Equal(3, unread.Count);
 
-            // A line that can't be parsed leaves its table unread, so Save can't drop the line.
+            // A line that can't be parsed leaves its table unread, so Save can't drop the line,
+            // even with a brush added.
             Sample.Write("BrushDev2/Table9.bt", "1\n2;5\n3");
             BrushTable faulty = Sample.Pib.BrushDevices[1].GetBrushTable(9);
             Assert.Equal(0, faulty.Count);
             Assert.False(faulty.Save());
+            faulty.CreateNewBrush();
+            Assert.False(faulty.Save());
+            Assert.Equal("1\n2;5\n3", File.ReadAllText(faulty.FileInfo.FullPath));
 
             // A brush added to a table not read yet comes after the brushes of its file.
             Assert.Equal(3, Sample.Pib.BrushDevices[1].GetBrushTable(1).CreateNewBrush().Index);
