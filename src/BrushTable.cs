@@ -324,7 +324,7 @@ namespace DRAVEVIO.Robotics.Paint.PIB
         IEnumerator<Brush> IEnumerable<Brush>.GetEnumerator()
         {
             if( _brushes.Count== 0 ) Revert();
-            return (IEnumerator<Brush>)_brushes.GetEnumerator();
+            return _brushes.GetEnumerator();
         }
 
         #endregion
@@ -334,7 +334,7 @@ namespace DRAVEVIO.Robotics.Paint.PIB
         IEnumerator IEnumerable.GetEnumerator()
         {
             if( _brushes.Count== 0 ) Revert();
-            return (IEnumerator) _brushes.GetEnumerator();
+            return _brushes.GetEnumerator();
         }
 
         #endregion
