@@ -514,7 +514,7 @@ namespace DRAVEVIO.Robotics.Paint.PIB
                     // returns null, although the file already exists.
                     foreach (Brush b in brushTable)
                     {
-                        Brush newBrush = tbl.CreateNewBrush(b);
+                        tbl.CreateNewBrush(b);
                     }
                 }
 

@@ -76,18 +76,14 @@ namespace DRAVEVIO.Robotics.Paint.PIB
         // Split only on '\n', so a line ending in "\r\n" keeps its '\r' inside the last token.
         string[] fileContent = File.ReadToEnd(stream).Split('\n');
 
-        int lastLineNr = 0;
         lock (_lstFileContent) {
           for (int i = 0; i < fileContent.Length; i++) {
-            if (fileContent[i].Length > 0)
-              lastLineNr++;
             _lstFileContent.Add(fileContent[i]);
           }
         }
 
         int lineNdx = 0;
         List<EditParameter> lstParam = new List<EditParameter>();
-        lastLineNr = 0;
 
         _unknownDevice = -1;
         _unknownParameter = -1;

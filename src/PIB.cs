@@ -28,7 +28,7 @@ namespace DRAVEVIO.Robotics.Paint.PIB
         {
             // Reading Instance runs discovery and creates the shared object; this new object holds
             // no connection of its own.
-            PIB dummy = Instance;
+            _ = Instance;
         }
 
         /// <summary>
@@ -165,7 +165,7 @@ namespace DRAVEVIO.Robotics.Paint.PIB
             // Who() returns every ICI node that answered; the host lookup result is not used
             // further.
             IciNode[] nodes = IciClientNode.Instance.Who();
-            System.Net.IPHostEntry ipHostEntry = Dns.GetHostEntry(Dns.GetHostName());
+            Dns.GetHostEntry(Dns.GetHostName());
 
             if (nodes.Length > 0)
             {

@@ -58,7 +58,7 @@ namespace DRAVEVIO.Robotics.Paint.PIB
                 // becomes findable by name for later files.
                 List<Device> devices = new List<Device>();
                 Collection<Device> indexes = new Collection<Device>(devices);
-                ICollection<FileInfo> files = new System.Collections.ObjectModel.Collection<FileInfo>();
+                ICollection<FileInfo> files;
 
                 //parameter file set
                 files = m_PIB.FileServices.GetFiles("param");
@@ -110,7 +110,7 @@ namespace DRAVEVIO.Robotics.Paint.PIB
                 // regardless of the order the file services listed files in.
                 devices.Sort();
 
-                return devices.ToArray(); ;
+                return devices.ToArray();
             }
             catch (Exception ex)
             {
