@@ -7,7 +7,7 @@ using DRAVEVIO.Robotics.Paint.IPS.Util;
 namespace DRAVEVIO.Robotics.Paint.PIB
 {
     /// <summary>
-    /// The delegate which can be used for the <see cref="BrushDevice.OnBrushFactorChanged"/> event.
+    /// The delegate which can be used for the <see cref="BrushChannelInfo.OnBrushFactorChanged"/> event.
     /// </summary>
     /// <param name="brushChannel">
     /// The <see cref="BrushChannelInfo"/> of changed brush channel.

@@ -94,8 +94,8 @@ namespace DRAVEVIO.Robotics.Paint.PIB
           if (line != null) {
             // Splitting on single spaces leaves empty entries for repeated spaces; these are
             // filtered out below.
-            string[] lines = _lstFileContent[lineNdx].Split(' ');
-            string[] tokens = lines.Where(x => !string.IsNullOrEmpty(x)).ToArray();
+            string[] items = _lstFileContent[lineNdx].Split(' ');
+            string[] tokens = items.Where(x => !string.IsNullOrEmpty(x)).ToArray();
 
             if (tokens.Length > 0) {
               // Discard lines starting with '#'
@@ -118,7 +118,7 @@ namespace DRAVEVIO.Robotics.Paint.PIB
                 // no value is a syntax error.
                 string value = tokens[indexOf + 1];
 
-                SignalBase sb = null;
+                SignalBase signal = null;
                 Parameter param = null;
                 object obj;
 
@@ -141,13 +141,13 @@ namespace DRAVEVIO.Robotics.Paint.PIB
                   if (obj is ici.ips.Device) {
                     param = Util.FindParameter(((ici.ips.Device)obj).Parameters, paramName);
                     if (param == null) Log.Msg(Log.Severity.Error, String.Format("parameter '{0}' not found in Device.Parameters", paramName));
-                    sb = param;
+                    signal = param;
                   }
                   else if (obj is LinearCurve) {
                     try {
                       // Can connect to a LinearCurve, it is two parameters, but add only those with signals.
-                      if (paramName.Equals(((LinearCurve)obj).Offset.Name, StringComparison.OrdinalIgnoreCase)) sb = ((LinearCurve)obj).Offset;
-                      else if (paramName.Equals(((LinearCurve)obj).Factor.Name, StringComparison.OrdinalIgnoreCase)) sb = ((LinearCurve)obj).Factor;
+                      if (paramName.Equals(((LinearCurve)obj).Offset.Name, StringComparison.OrdinalIgnoreCase)) signal = ((LinearCurve)obj).Offset;
+                      else if (paramName.Equals(((LinearCurve)obj).Factor.Name, StringComparison.OrdinalIgnoreCase)) signal = ((LinearCurve)obj).Factor;
                       else Log.Msg(Log.Severity.Error, String.Format("linearcurve parameter '{0}' is not Offset.Name : '{1}' or Factor.Name '{2}''",
                         paramName, ((LinearCurve)obj).Offset.Name, ((LinearCurve)obj).Factor.Name));
                     }
@@ -155,13 +155,13 @@ namespace DRAVEVIO.Robotics.Paint.PIB
                       Log.Exception(exception);
                     }
                   }
-                   if (sb != null) {
+                   if (signal != null) {
                     if (node == -1) Log.Msg(Log.Severity.Verbose, String.Format("found '{0}', line: '{1}', device Name: '{2}'.", paramName, lineNdx, deviceName));
                     else Log.Msg(Log.Severity.Verbose, String.Format("found '{0}', line: '{1}', device Name: '{2}', node: '{3}'.",
                         paramName, lineNdx, deviceName, node));
                     // The node number, or -1 when no "node" token was found, is stored as the
                     // MacId.
-                    lstParam.Add(new EditParameter(this, param, sb, lineNdx, deviceName, paramName, value, node));
+                    lstParam.Add(new EditParameter(this, param, signal, lineNdx, deviceName, paramName, value, node));
                   } else {
                     Log.Msg(Log.Severity.Verbose, String.Format("Parameter does not exist! : '{0}'", paramName));
                     // Only the first unknown parameter is recorded, as a 1-based line number; line
