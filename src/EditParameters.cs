@@ -58,7 +58,7 @@ namespace DRAVEVIO.Robotics.Paint.PIB
         // Files ending in "par" get color -1; a name like "x.p3" gets color 3, and any other name
         // gets color 0.
         if (_fileInfo.Name.ToLower().EndsWith("par"))
-          _color = -1;
+          _color = Device.GlobalParameters;
         else {
           Match match = Regex.Match(_fileInfo.Name.ToLower(), @"(?-i)\.p(?<Index>\d+)");
           if (match.Success)
